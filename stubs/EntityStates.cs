@@ -90,7 +90,7 @@ namespace EntityStates.Merc
         public override void OnEnter()
         {
             base.OnEnter();
-            overlapAttack = new OverlapAttack { attacker = characterBody.gameObject, inflictor = characterBody.gameObject, damage = baseDamageCoefficient * characterBody.damage };
+            overlapAttack = new OverlapAttack { damage = baseDamageCoefficient * characterBody.damage };
         }
     }
 }

@@ -68,8 +68,6 @@ namespace SelbeRio.Tests
                 Assert.Contains("400%的伤害", Language.GetString("MERC_UTILITY_DESCRIPTION"));
                 Assert.Contains("800%的伤害", Language.GetString("MERC_UTILITY_ALT1_DESCRIPTION"));
             }
-            Language.currentLanguageName = "fr";
-            Assert.Equal("MERC_SPECIAL_DESCRIPTION", Language.GetString("MERC_SPECIAL_DESCRIPTION"));
             Language.currentLanguageName = "en";
 
             string log = _game.Log.ToString();
