@@ -98,7 +98,7 @@ namespace SelbeRio
       if (!_capturedLogged && _evisCaptured && _dashCaptured)
       {
         _capturedLogged = true;
-        Log(LogLevel.Info, "剔除内脏原版半径已记录：斩击半径 " + _baseEvisMaxRadius.ToString("0.##") + "，突进判定半径 " + _baseDashOverlapRadius.ToString("0.##") + "，放大后分别为 " + (_baseEvisMaxRadius * RadiusMultiplier.Value).ToString("0.##") + " / " + (_baseDashOverlapRadius * RadiusMultiplier.Value).ToString("0.##"));
+        Log(LogLevel.Info, "剔除内脏原版半径已记录：斩击半径 " + _baseEvisMaxRadius.ToString("0.##") + "，突进判定半径 " + _baseDashOverlapRadius.ToString("0.##") + "，放大后分别为 " + EntityStates.Merc.Evis.maxRadius.ToString("0.##") + " / " + EntityStates.Merc.EvisDash.overlapSphereRadius.ToString("0.##"));
       }
     }
 
@@ -180,7 +180,7 @@ namespace SelbeRio
 
     public static string Summary()
     {
-      return "剔除内脏（雇佣兵 R）：判定半径与伤害半径 x" + RadiusMultiplier.Value.ToString("0.##") + "（每次挥砍只打 1 名敌人），对护甲 <= 0 的目标双倍伤害。" + (OverrideSkillDescription.Value ? "技能说明已更新。" : "技能说明保持原版。");
+      return "剔除内脏（雇佣兵 R）：判定半径与伤害半径 x" + (RadiusMultiplier.Value > 0f ? RadiusMultiplier.Value : 1f).ToString("0.##") + "（每次挥砍只打 1 名敌人），对护甲 <= 0 的目标双倍伤害。" + (OverrideSkillDescription.Value ? "技能说明已更新。" : "技能说明保持原版。");
     }
 
     private static void Log(LogLevel level, string message)

@@ -26,8 +26,8 @@ namespace SelbeRio
         private const string WhirlwindDescriptionToken = "MERC_SECONDARY_DESCRIPTION";
         private const string UppercutDescriptionToken = "MERC_SECONDARY_ALT1_DESCRIPTION";
 
-        private const string WhirlwindDescription = "<style=cIsUtility>旋转挥砍</style>，对周围所有敌人造成<style=cIsDamage>2x350%的伤害</style>。";
-        private const string UppercutDescription = "<style=cIsUtility>向上猛击</style>，将敌人挑飞并造成<style=cIsDamage>700%的伤害</style>。<style=cIsUtility>（原版为 550%。）</style>";
+        private const string WhirlwindDescription = "<style=cIsUtility>旋转挥砍</style>，对周围所有敌人造成<style=cIsDamage>2x{0}%的伤害</style>。";
+        private const string UppercutDescription = "<style=cIsUtility>向上猛击</style>，将敌人挑飞并造成<style=cIsDamage>{0}%的伤害</style>。<style=cIsUtility>（原版为 550%。）</style>";
 
         // --- 配置 ---
         private static ConfigEntry<float> _whirlwindCoefficient;   // 旋风斩基本伤害系数（原版 2 = 200%）
@@ -120,12 +120,15 @@ namespace SelbeRio
                 return;
             }
 
-            // The same text is registered for both the en and zh-CN cultures.
-            LanguageAPI.Add(WhirlwindDescriptionToken, WhirlwindDescription, "en");
-            LanguageAPI.Add(WhirlwindDescriptionToken, WhirlwindDescription, "zh-CN");
+            // The same text is registered for both the en and zh-CN cultures. The percentages follow
+            // the configured coefficients; 0 or below shows the vanilla 200% / 550%.
+            var whirlwind = string.Format(WhirlwindDescription, _whirlwindCoefficient.Value > 0f ? (_whirlwindCoefficient.Value * 100f).ToString("0") : "200");
+            var uppercut = string.Format(UppercutDescription, _uppercutCoefficient.Value > 0f ? (_uppercutCoefficient.Value * 100f).ToString("0") : "550");
+            LanguageAPI.Add(WhirlwindDescriptionToken, whirlwind, "en");
+            LanguageAPI.Add(WhirlwindDescriptionToken, whirlwind, "zh-CN");
 
-            LanguageAPI.Add(UppercutDescriptionToken, UppercutDescription, "en");
-            LanguageAPI.Add(UppercutDescriptionToken, UppercutDescription, "zh-CN");
+            LanguageAPI.Add(UppercutDescriptionToken, uppercut, "en");
+            LanguageAPI.Add(UppercutDescriptionToken, uppercut, "zh-CN");
         }
 
         /// <summary>把升雷的静态系数写成配置值。</summary>
@@ -204,6 +207,12 @@ namespace SelbeRio
 
         private static void ApplyStatic(System.Reflection.FieldInfo field, float target, string label, ref bool logged, ref float original)
         {
+            // 0 or below puts back the original captured on the first write, if there was one.
+            if (target <= 0f)
+            {
+                target = original;
+            }
+
             if (field == null || target <= 0f)
             {
                 return;

@@ -629,10 +629,9 @@ namespace SelbeRio
                 // object.
                 object info = damageInfo;
                 object combo = _damageInfoTypeField.GetValue(info);
-                // When no exposure is wanted, the flag is cleared even if RemoveExpose is off.
-                // With only ApplyExposeOnFirstHit on, every later hit of the cast still loses the
-                // flag.
-                bool changed = wantExpose ? SetExposeFlag(combo) : ClearExposeFlag(combo);
+                // When no exposure is wanted, the flag is cleared only if RemoveExpose is on, so
+                // with it off the game's own exposure is kept on every later hit.
+                bool changed = wantExpose ? SetExposeFlag(combo) : removeExpose && ClearExposeFlag(combo);
                 if (changed)
                 {
                     _damageInfoTypeField.SetValue(info, combo);
@@ -644,7 +643,7 @@ namespace SelbeRio
                 {
                     object hInfo = _healthDamageInfoField.GetValue(__instance);
                     object hCombo = _damageInfoTypeField.GetValue(hInfo);
-                    bool same = wantExpose ? SetExposeFlag(hCombo) : ClearExposeFlag(hCombo);
+                    bool same = wantExpose ? SetExposeFlag(hCombo) : removeExpose && ClearExposeFlag(hCombo);
                     if (same)
                     {
                         _damageInfoTypeField.SetValue(hInfo, hCombo);

@@ -31,13 +31,13 @@ namespace SelbeRio
         // 改动A 的新描述文本（与实际效果一致）：
         // 盲目突击（Assaulter2）——伤害改 4（400%）、去掉命中续段限制
         private const string BlindingAssaultDescription =
-            "<style=cIsUtility>冲刺</style>，造成<style=cIsDamage>400%的伤害</style>。" +
+            "<style=cIsUtility>冲刺</style>，造成<style=cIsDamage>{0}%的伤害</style>。" +
             "<style=cIsUtility>无需命中敌人也能继续下一段突击。</style>";
 
         // 凝神一击（FocusedAssaultDash）——伤害改 8（800%）
         private const string FocusedAssaultDescription =
             "<style=cIsUtility>聚气</style>。<style=cIsDamage>冲刺</style>穿过敌人，" +
-            "造成<style=cIsDamage>800%的伤害</style>并<style=cIsUtility>暴露</style>他们。";
+            "造成<style=cIsDamage>{0}%的伤害</style>并<style=cIsUtility>暴露</style>他们。";
 
         /// <summary>
         /// For either coefficient, a value of 0 or below means leave the game's value untouched.
@@ -119,7 +119,7 @@ namespace SelbeRio
 
         /// <summary>
         /// 改动A：覆写游戏里「盲目突击 / 凝神一击」这两个技能的说明（描述），
-        /// 改成与补丁实际效果一致（伤害 400% / 800%，盲目突击免命中续段）。
+        /// 改成与补丁实际效果一致（伤害按配置系数，默认 400% / 800%，盲目突击免命中续段）。
         /// 通过 R2API 的 LanguageAPI.Add 按 token 覆盖，新描述同时写入 "en" 与 "zh-CN"。
         ///
         /// 开关：配置项 Utility.OverrideSkillDescription（默认开）。
@@ -133,10 +133,13 @@ namespace SelbeRio
             }
             // The same text is registered for "en" and "zh-CN", so the new description shows in
             // either language.
-            LanguageAPI.Add(BlindingAssaultDescriptionToken, BlindingAssaultDescription, "en");
-            LanguageAPI.Add(BlindingAssaultDescriptionToken, BlindingAssaultDescription, "zh-CN");
-            LanguageAPI.Add(FocusedAssaultDescriptionToken, FocusedAssaultDescription, "en");
-            LanguageAPI.Add(FocusedAssaultDescriptionToken, FocusedAssaultDescription, "zh-CN");
+            // The percentages follow the configured coefficients; 0 or below shows the vanilla 300% / 700%.
+            string blinding = string.Format(BlindingAssaultDescription, _blindingCoefficient.Value > 0f ? (_blindingCoefficient.Value * 100f).ToString("0") : "300");
+            string focused = string.Format(FocusedAssaultDescription, _focusedCoefficient.Value > 0f ? (_focusedCoefficient.Value * 100f).ToString("0") : "700");
+            LanguageAPI.Add(BlindingAssaultDescriptionToken, blinding, "en");
+            LanguageAPI.Add(BlindingAssaultDescriptionToken, blinding, "zh-CN");
+            LanguageAPI.Add(FocusedAssaultDescriptionToken, focused, "en");
+            LanguageAPI.Add(FocusedAssaultDescriptionToken, focused, "zh-CN");
         }
 
         /// <summary>
@@ -149,6 +152,8 @@ namespace SelbeRio
             // happens only when the value differs.
             if (_assaulterStaticField == null) return;
             float desired = _blindingCoefficient == null ? 4f : _blindingCoefficient.Value;
+            // 0 or below puts back the original captured on the first write, if there was one.
+            if (desired <= 0f) desired = _assaulterStaticOriginal;
             if (desired <= 0f) return;
             try
             {
