@@ -45,14 +45,14 @@ namespace SelbeRio
 
     public static void ApplyRadii()
     {
-      float num = RadiusMultiplier.Value;
+      float multiplier = RadiusMultiplier.Value;
       // A non-positive multiplier falls back to 1, which restores the captured radius.
-      if (num <= 0f)
+      if (multiplier <= 0f)
       {
-        num = 1f;
+        multiplier = 1f;
       }
-      ApplyEvisRadius(num);
-      ApplyDashRadius(num);
+      ApplyEvisRadius(multiplier);
+      ApplyDashRadius(multiplier);
       LogCapturedOnce();
     }
 
@@ -110,8 +110,8 @@ namespace SelbeRio
     {
       if (OverrideSkillDescription.Value)
       {
-        LanguageAPI.Add("MERC_SPECIAL_DESCRIPTION", "变成<style=cIsUtility>无敌</style>状态，<style=cIsDamage>瞬移</style>到敌人身边并连续挥砍，每次挥砍只对最近的<style=cIsDamage>1 名敌人</style>造成伤害（110% 伤害）。<style=cIsUtility>判定半径与伤害半径扩大 50%。</style><style=cIsDamage>对护甲不超过 0 的目标造成双倍伤害。</style>", "en");
-        LanguageAPI.Add("MERC_SPECIAL_DESCRIPTION", "变成<style=cIsUtility>无敌</style>状态，<style=cIsDamage>瞬移</style>到敌人身边并连续挥砍，每次挥砍只对最近的<style=cIsDamage>1 名敌人</style>造成伤害（110% 伤害）。<style=cIsUtility>判定半径与伤害半径扩大 50%。</style><style=cIsDamage>对护甲不超过 0 的目标造成双倍伤害。</style>", "zh-CN");
+        LanguageAPI.Add(FallbackToken, DescriptionZh, "en");
+        LanguageAPI.Add(FallbackToken, DescriptionZh, "zh-CN");
       }
     }
 
@@ -125,18 +125,18 @@ namespace SelbeRio
       {
         return;
       }
-      GameObject gameObject = BodyCatalog.FindBodyPrefab("MercBody");
-      if (gameObject == null)
+      GameObject mercBody = BodyCatalog.FindBodyPrefab("MercBody");
+      if (mercBody == null)
       {
         return;
       }
-      SkillLocator component = gameObject.GetComponent<SkillLocator>();
-      if (component == null || component.special == null || component.special.skillFamily == null)
+      SkillLocator skillLocator = mercBody.GetComponent<SkillLocator>();
+      if (skillLocator == null || skillLocator.special == null || skillLocator.special.skillFamily == null)
       {
         return;
       }
       _tokenProbed = true;
-      SkillFamily.Variant[] variants = component.special.skillFamily.variants;
+      SkillFamily.Variant[] variants = skillLocator.special.skillFamily.variants;
       if (variants == null)
       {
         return;
@@ -148,11 +148,11 @@ namespace SelbeRio
         {
           continue;
         }
-        string text = null;
+        string stateTypeName = null;
         try
         {
           // A variant whose activation state cannot be read is logged and skipped.
-          text = skillDef.activationState.typeName;
+          stateTypeName = skillDef.activationState.typeName;
         }
         catch (System.Exception ex)
         {
@@ -161,19 +161,19 @@ namespace SelbeRio
         }
         // Substring match on the activation state's type name. Every other variant in the slot
         // keeps its own text.
-        if (string.IsNullOrEmpty(text) || text.IndexOf("Merc.Evis", System.StringComparison.Ordinal) < 0)
+        if (string.IsNullOrEmpty(stateTypeName) || stateTypeName.IndexOf("Merc.Evis", System.StringComparison.Ordinal) < 0)
         {
-          Log(LogLevel.Info, "跳过雇佣兵 R 槽位的其它技能：" + skillDef.skillNameToken + "（激活状态 " + text + "，游戏内显示名 " + Language.GetString(skillDef.skillNameToken) + "）");
+          Log(LogLevel.Info, "跳过雇佣兵 R 槽位的其它技能：" + skillDef.skillNameToken + "（激活状态 " + stateTypeName + "，游戏内显示名 " + Language.GetString(skillDef.skillNameToken) + "）");
           continue;
         }
-        string text2 = skillDef.skillDescriptionToken;
-        Log(LogLevel.Info, "发现剔除内脏的技能说明 token: " + text2 + "（技能名 " + skillDef.skillNameToken + "，游戏内显示名 " + Language.GetString(skillDef.skillNameToken) + "）");
+        string descriptionToken = skillDef.skillDescriptionToken;
+        Log(LogLevel.Info, "发现剔除内脏的技能说明 token: " + descriptionToken + "（技能名 " + skillDef.skillNameToken + "，游戏内显示名 " + Language.GetString(skillDef.skillNameToken) + "）");
         // The default token is already covered by ApplyLanguage, so only differing tokens are
         // registered here.
-        if (!string.Equals(text2, "MERC_SPECIAL_DESCRIPTION", System.StringComparison.Ordinal))
+        if (!string.Equals(descriptionToken, FallbackToken, System.StringComparison.Ordinal))
         {
-          LanguageAPI.Add(text2, "变成<style=cIsUtility>无敌</style>状态，<style=cIsDamage>瞬移</style>到敌人身边并连续挥砍，每次挥砍只对最近的<style=cIsDamage>1 名敌人</style>造成伤害（110% 伤害）。<style=cIsUtility>判定半径与伤害半径扩大 50%。</style><style=cIsDamage>对护甲不超过 0 的目标造成双倍伤害。</style>", "en");
-          LanguageAPI.Add(text2, "变成<style=cIsUtility>无敌</style>状态，<style=cIsDamage>瞬移</style>到敌人身边并连续挥砍，每次挥砍只对最近的<style=cIsDamage>1 名敌人</style>造成伤害（110% 伤害）。<style=cIsUtility>判定半径与伤害半径扩大 50%。</style><style=cIsDamage>对护甲不超过 0 的目标造成双倍伤害。</style>", "zh-CN");
+          LanguageAPI.Add(descriptionToken, DescriptionZh, "en");
+          LanguageAPI.Add(descriptionToken, DescriptionZh, "zh-CN");
         }
       }
     }
