@@ -46,28 +46,27 @@ namespace SelbeRio
 
     public static string Summary()
     {
-      string text = ((_enable != null && _enable.Value) ? "开" : "关");
-      float num = ((_multiplier == null) ? 2f : _multiplier.Value);
+      string state = (_enable != null && _enable.Value) ? "开" : "关";
+      float multiplier = (_multiplier == null) ? 2f : _multiplier.Value;
       // A non-positive multiplier drops the "x" part.
-      return " [零护甲双倍:" + text + ((num <= 0f) ? "" : (" x" + num.ToString("0.##"))) + "]";
+      return " [零护甲双倍:" + state + ((multiplier <= 0f) ? "" : (" x" + multiplier.ToString("0.##"))) + "]";
     }
 
     public static void Patch(Harmony harmony)
     {
-      MethodBase methodBase = AccessTools.Method(typeof(HealthComponent), "TakeDamageProcess", null, null);
+      MethodBase takeDamageProcess = AccessTools.Method(typeof(HealthComponent), "TakeDamageProcess");
       // Without this method neither patch is installed, including the Evis self-check.
-      if (methodBase == null)
+      if (takeDamageProcess == null)
       {
         Log(LogLevel.Error, "双倍伤害补丁失败：找不到 HealthComponent.TakeDamageProcess。");
         return;
       }
-      HarmonyMethod harmonyMethod = new HarmonyMethod(AccessTools.Method(typeof(EvisZeroArmorDouble), "TakeDamageProcessPrefix", null, null));
-      harmony.Patch(methodBase, harmonyMethod, null, null, null, null);
+      harmony.Patch(takeDamageProcess, new HarmonyMethod(AccessTools.Method(typeof(EvisZeroArmorDouble), "TakeDamageProcessPrefix")), null, null, null, null);
       Log(LogLevel.Info, "补丁已挂载：HealthComponent.TakeDamageProcess <- TakeDamageProcessPrefix()（零/负护甲双倍伤害）");
-      MethodBase methodBase2 = AccessTools.Method(typeof(EntityStates.Merc.Evis), "OnEnter", null, null);
-      if (methodBase2 != null)
+      MethodBase evisOnEnter = AccessTools.Method(typeof(EntityStates.Merc.Evis), "OnEnter");
+      if (evisOnEnter != null)
       {
-        harmony.Patch(methodBase2, null, new HarmonyMethod(AccessTools.Method(typeof(EvisZeroArmorDouble), "EvisOnEnterPostfix", null, null)), null, null, null);
+        harmony.Patch(evisOnEnter, null, new HarmonyMethod(AccessTools.Method(typeof(EvisZeroArmorDouble), "EvisOnEnterPostfix")), null, null, null);
         Log(LogLevel.Info, "补丁已挂载：Evis.OnEnter <- EvisOnEnterPostfix()（状态机自检）");
       }
       else
@@ -96,25 +95,25 @@ namespace SelbeRio
           return;
         }
         Component[] components = characterBody.GetComponents<Component>();
-        int num = 0;
-        string text = "n/a";
+        int machineCount = 0;
+        string firstStateName = "n/a";
         if (components != null)
         {
           for (int i = 0; i < components.Length; i++)
           {
             EntityStateMachine entityStateMachine = components[i] as EntityStateMachine;
-            if (!(entityStateMachine == null))
+            if (entityStateMachine != null)
             {
-              num++;
-              if (num == 1)
+              machineCount++;
+              if (machineCount == 1)
               {
-                object obj = GetMember(entityStateMachine, "state");
-                text = ((obj == null) ? "null" : obj.GetType().Name);
+                object state = GetMember(entityStateMachine, "state");
+                firstStateName = (state == null) ? "null" : state.GetType().Name;
               }
             }
           }
         }
-        Log(LogLevel.Info, "状态自检：当前状态 = " + text + "，角色身上 EntityStateMachine 数量 = " + num + "（找不到的话「双倍伤害」不会生效，把这个数字发我即可定位）。");
+        Log(LogLevel.Info, "状态自检：当前状态 = " + firstStateName + "，角色身上 EntityStateMachine 数量 = " + machineCount + "（找不到的话「双倍伤害」不会生效，把这个数字发我即可定位）。");
       }
       catch (Exception ex)
       {
@@ -132,10 +131,10 @@ namespace SelbeRio
         {
           return;
         }
-        float num = ((_multiplier == null) ? 2f : _multiplier.Value);
+        float multiplier = (_multiplier == null) ? 2f : _multiplier.Value;
         // A non-positive multiplier turns the feature off instead of zeroing or flipping damage,
         // and 1 would change nothing, so both return early.
-        if (num <= 0f || num == 1f)
+        if (multiplier <= 0f || multiplier == 1f)
         {
           return;
         }
@@ -143,22 +142,22 @@ namespace SelbeRio
         {
           return;
         }
-        CharacterBody component = damageInfo.attacker.GetComponent<CharacterBody>();
+        CharacterBody attackerBody = damageInfo.attacker.GetComponent<CharacterBody>();
         // This checks the attacker's current state, not where the hit came from. Any damage from
         // that attacker lands while one of its state machines is in Evis counts.
-        if (component == null || !IsEvisAttacker(component))
+        if (attackerBody == null || !IsEvisAttacker(attackerBody))
         {
           return;
         }
-        float num2 = TargetArmor(__instance);
+        float armor = TargetArmor(__instance);
         // Exactly 0 still qualifies. Body armor -10 with adaptive 0 gives -10 and is multiplied;
         // body 0 with adaptive 20 gives 20 and is not.
-        if (num2 > 0f)
+        if (armor > 0f)
         {
           return;
         }
         float damage = damageInfo.damage;
-        damageInfo.damage = damage * num;
+        damageInfo.damage = damage * multiplier;
         // The ref parameter already carries the new damage into the original method. The field
         // write runs only when that field exists, and a failed write is ignored.
         if (_damageInfoField != null)
@@ -176,7 +175,7 @@ namespace SelbeRio
         if (Time.time - _lastLogAt >= 3f)
         {
           _lastLogAt = Time.time;
-          Log(LogLevel.Info, "剔除内脏「零护甲双倍伤害」已生效：目标护甲 " + num2.ToString("0.##") + "（<= 0）→ 伤害由 " + damage.ToString("0.##") + " 变为 " + damageInfo.damage.ToString("0.##") + "（x" + num.ToString("0.##") + "）。");
+          Log(LogLevel.Info, "剔除内脏「零护甲双倍伤害」已生效：目标护甲 " + armor.ToString("0.##") + "（<= 0）→ 伤害由 " + damage.ToString("0.##") + " 变为 " + damageInfo.damage.ToString("0.##") + "（x" + multiplier.ToString("0.##") + "）。");
         }
       }
       catch (Exception ex)
@@ -199,7 +198,7 @@ namespace SelbeRio
       for (int i = 0; i < components.Length; i++)
       {
         EntityStateMachine entityStateMachine = components[i] as EntityStateMachine;
-        if (!(entityStateMachine == null))
+        if (entityStateMachine != null)
         {
           try
           {
@@ -220,14 +219,14 @@ namespace SelbeRio
     {
       // A target with no body starts from 0 armor, so it qualifies unless adaptive armor pushes it
       // above 0.
-      float num = 0f;
+      float armor = 0f;
       if (healthComponent == null)
       {
-        return num;
+        return armor;
       }
       if (healthComponent.body != null)
       {
-        num = healthComponent.body.armor;
+        armor = healthComponent.body.armor;
       }
       // If the field is missing, only body armor counts.
       FieldInfo fieldInfo = AccessTools.Field(typeof(HealthComponent), "adaptiveArmorValue");
@@ -235,13 +234,13 @@ namespace SelbeRio
       {
         try
         {
-          num += Convert.ToSingle(fieldInfo.GetValue(healthComponent));
+          armor += Convert.ToSingle(fieldInfo.GetValue(healthComponent));
         }
         catch
         {
         }
       }
-      return num;
+      return armor;
     }
 
     /// <summary>
