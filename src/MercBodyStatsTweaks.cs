@@ -46,22 +46,22 @@ namespace SelbeRio
       {
         return;
       }
-      MethodInfo methodInfo;
+      MethodInfo recalculateStats;
       try
       {
-        methodInfo = AccessTools.Method(typeof(CharacterBody), "RecalculateStats", null, null);
+        recalculateStats = AccessTools.Method(typeof(CharacterBody), "RecalculateStats");
       }
       catch (Exception ex)
       {
         Log(LogLevel.Error, "生命恢复改动未生效：反射拿不到 CharacterBody.RecalculateStats()：" + ex.Message);
         return;
       }
-      if (methodInfo == null)
+      if (recalculateStats == null)
       {
         Log(LogLevel.Error, "生命恢复改动未生效：找不到 CharacterBody.RecalculateStats()。");
         return;
       }
-      harmony.Patch(methodInfo, new HarmonyMethod(AccessTools.Method(typeof(MercBodyStatsTweaks), "RecalculateStatsPrefix", null, null)), null, null, null, null);
+      harmony.Patch(recalculateStats, new HarmonyMethod(AccessTools.Method(typeof(MercBodyStatsTweaks), "RecalculateStatsPrefix")), null, null, null, null);
       Log(LogLevel.Info, "补丁已挂载：CharacterBody.RecalculateStats() <- RecalculateStatsPrefix()（雇佣兵生命恢复 MercBody）");
     }
 
@@ -71,9 +71,9 @@ namespace SelbeRio
       {
         return " [生命恢复:原版]";
       }
-      float num = ((_baseRegen == null) ? 2.5f : _baseRegen.Value);
-      float num2 = ((_levelRegen == null) ? 0.5f : _levelRegen.Value);
-      return " [生命恢复:" + num.ToString("0.##") + "/s 每级+" + num2.ToString("0.##") + "]";
+      float baseRegen = (_baseRegen == null) ? 2.5f : _baseRegen.Value;
+      float levelRegen = (_levelRegen == null) ? 0.5f : _levelRegen.Value;
+      return " [生命恢复:" + baseRegen.ToString("0.##") + "/s 每级+" + levelRegen.ToString("0.##") + "]";
     }
 
     /// <summary>
@@ -91,8 +91,8 @@ namespace SelbeRio
       }
       try
       {
-        float num = ((_baseRegen == null) ? 2.5f : _baseRegen.Value);
-        float num2 = ((_levelRegen == null) ? 0.5f : _levelRegen.Value);
+        float baseRegen = (_baseRegen == null) ? 2.5f : _baseRegen.Value;
+        float levelRegen = (_levelRegen == null) ? 0.5f : _levelRegen.Value;
         // The logged originals come from the first Merc body seen only. Later bodies never update
         // them.
         if (!_logged)
@@ -100,17 +100,17 @@ namespace SelbeRio
           _logged = true;
           _originalBaseRegen = __instance.baseRegen;
           _originalLevelRegen = __instance.levelRegen;
-          Log(LogLevel.Info, "雇佣兵原版生命恢复基准：基础 " + _originalBaseRegen.ToString("0.##") + "/s、每级 +" + _originalLevelRegen.ToString("0.##") + "/s；将覆写为基础 " + ((num > 0f) ? num.ToString("0.##") : _originalBaseRegen.ToString("0.##")) + "/s、每级 +" + ((num2 > 0f) ? num2.ToString("0.##") : _originalLevelRegen.ToString("0.##")) + "/s。");
+          Log(LogLevel.Info, "雇佣兵原版生命恢复基准：基础 " + _originalBaseRegen.ToString("0.##") + "/s、每级 +" + _originalLevelRegen.ToString("0.##") + "/s；将覆写为基础 " + ((baseRegen > 0f) ? baseRegen.ToString("0.##") : _originalBaseRegen.ToString("0.##")) + "/s、每级 +" + ((levelRegen > 0f) ? levelRegen.ToString("0.##") : _originalLevelRegen.ToString("0.##")) + "/s。");
         }
         // A setting of 0 or below leaves the game's value alone. The 0.0001 tolerance skips
         // rewriting a value that already matches.
-        if (num > 0f && Math.Abs(__instance.baseRegen - num) > 0.0001f)
+        if (baseRegen > 0f && Math.Abs(__instance.baseRegen - baseRegen) > 0.0001f)
         {
-          __instance.baseRegen = num;
+          __instance.baseRegen = baseRegen;
         }
-        if (num2 > 0f && Math.Abs(__instance.levelRegen - num2) > 0.0001f)
+        if (levelRegen > 0f && Math.Abs(__instance.levelRegen - levelRegen) > 0.0001f)
         {
-          __instance.levelRegen = num2;
+          __instance.levelRegen = levelRegen;
         }
       }
       catch (Exception ex)
@@ -133,7 +133,7 @@ namespace SelbeRio
       {
         return true;
       }
-      if (!string.IsNullOrEmpty(body.name) && body.name.StartsWith("MercBody", StringComparison.OrdinalIgnoreCase))
+      if (!string.IsNullOrEmpty(body.name) && body.name.StartsWith(MercBodyPrefabName, StringComparison.OrdinalIgnoreCase))
       {
         return true;
       }
