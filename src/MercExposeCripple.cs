@@ -53,14 +53,14 @@ namespace SelbeRio
 
         public static string Summary()
         {
-            var s = " [暴露:消耗时" + (_bonusMultiplier == null ? 0f : _bonusMultiplier.Value).ToString("0.##") + "倍额外伤害";
+            var summary = " [暴露:消耗时" + (_bonusMultiplier == null ? 0f : _bonusMultiplier.Value).ToString("0.##") + "倍额外伤害";
             if (_enabled == null || !_enabled.Value)
             {
-                return s + "/无残废]";
+                return summary + "/无残废]";
             }
 
-            var d = _duration == null ? 2f : _duration.Value;
-            return s + "/残废 " + d.ToString("0.##") + "秒]";
+            var duration = _duration == null ? 2f : _duration.Value;
+            return summary + "/残废 " + duration.ToString("0.##") + "秒]";
         }
 
         public static void Patch(Harmony harmony)
@@ -72,11 +72,11 @@ namespace SelbeRio
                 return;
             }
 
-            var healPrefix = AccessTools.Method(typeof(MercExposeCripple), nameof(CrippleExposedPrefix));
-            var healPostfix = AccessTools.Method(typeof(MercExposeCripple), nameof(CrippleExposedPostfix));
-            var healTranspiler = AccessTools.Method(typeof(MercExposeCripple), nameof(ExposeBonusTranspiler));
-            harmony.Patch(takeDamageProcess, new HarmonyMethod(healPrefix), new HarmonyMethod(healPostfix),
-                new HarmonyMethod(healTranspiler), null, null);
+            var prefix = AccessTools.Method(typeof(MercExposeCripple), nameof(CrippleExposedPrefix));
+            var postfix = AccessTools.Method(typeof(MercExposeCripple), nameof(CrippleExposedPostfix));
+            var transpiler = AccessTools.Method(typeof(MercExposeCripple), nameof(ExposeBonusTranspiler));
+            harmony.Patch(takeDamageProcess, new HarmonyMethod(prefix), new HarmonyMethod(postfix),
+                new HarmonyMethod(transpiler), null, null);
             Log(LogLevel.Info, "补丁已挂载：HealthComponent.TakeDamageProcess <- CrippleExposedPrefix/Postfix + ExposeBonusTranspiler（消耗暴露：取消额外伤害、改挂残废）");
         }
 
