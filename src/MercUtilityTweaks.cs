@@ -17,7 +17,7 @@ namespace SelbeRio
     /// </summary>
     public static class MercUtilityTweaks
     {
-        // 改动A：游戏「盲目突击」(MercUtilityBlinding) 的技能说明更新为与实际效果一致
+        // 游戏「盲目突击」(MercUtilityBlinding) 的技能说明更新为与实际效果一致
         // （补丁改完伤害/续段后，游戏里写的“冲刺300%”就不准了）。
         // 作用：通过 R2API 的 LanguageAPI 覆盖本地化 token（不拷贝实体状态类）。
         // 语言 token 名称如下：
@@ -28,7 +28,7 @@ namespace SelbeRio
         /// </summary>
         private const string FocusedAssaultDescriptionToken  = "MERC_UTILITY_ALT1_DESCRIPTION"; // 凝神一击（FocusedAssaultDash）
 
-        // 改动A 的新描述文本（与实际效果一致）：
+        // 新描述文本（与实际效果一致）：
         // 盲目突击（Assaulter2）——伤害改 4（400%）、去掉命中续段限制
         private const string BlindingAssaultDescription =
             "<style=cIsUtility>冲刺</style>，造成<style=cIsDamage>{0}%的伤害</style>。" +
@@ -118,7 +118,7 @@ namespace SelbeRio
         }
 
         /// <summary>
-        /// 改动A：覆写游戏里「盲目突击 / 凝神一击」这两个技能的说明（描述），
+        /// 覆写游戏里「盲目突击 / 凝神一击」这两个技能的说明（描述），
         /// 改成与补丁实际效果一致（伤害按配置系数，默认 400% / 800%，盲目突击免命中续段）。
         /// 通过 R2API 的 LanguageAPI.Add 按 token 覆盖，新描述同时写入 "en" 与 "zh-CN"。
         ///
@@ -192,10 +192,10 @@ namespace SelbeRio
             PatchInstance(harmony, "EntityStates.Merc.FocusedAssaultDash", "FocusedAssaultDamagePrefix", "凝神一击伤害系数");
             PatchInstance(harmony, "EntityStates.Merc.Assaulter2", "BlindingAssaultDamagePrefix", "盲目突击伤害系数");
 
-            // ★ 改动B-2：盲目突击「必须命中敌人才能继续下一段突击」由 grantAnotherDash 这个字段控制，
-            // ★ 在 OnEnter Postfix 中直接把 grantAnotherDash 设为 true。
-            System.Type selfType = AccessTools.TypeByName("EntityStates.Merc.Assaulter2");
-            MethodInfo onEnter = selfType == null ? null : AccessTools.Method(selfType, "OnEnter");
+            // 盲目突击「必须命中敌人才能继续下一段突击」由 grantAnotherDash 这个字段控制，
+            // 在 OnEnter Postfix 中直接把 grantAnotherDash 设为 true。
+            Type assaulter2Type = AccessTools.TypeByName("EntityStates.Merc.Assaulter2");
+            MethodInfo onEnter = assaulter2Type == null ? null : AccessTools.Method(assaulter2Type, "OnEnter");
             // Returning here still leaves both damage prefixes above attached.
             if (onEnter == null)
             {
@@ -216,10 +216,10 @@ namespace SelbeRio
             }
         }
 
-        // 通用：给某类型的実例方法「AuthorityModifyOverlapAttack」挂 prefix
+        // 通用：给某类型的实例方法「AuthorityModifyOverlapAttack」挂 prefix
         private static void PatchInstance(Harmony harmony, string typeName, string prefixName, string label)
         {
-            System.Type t = AccessTools.TypeByName(typeName);
+            Type t = AccessTools.TypeByName(typeName);
             // The coefficient is rewritten on the instance at the start of
             // AuthorityModifyOverlapAttack, before the body of that method runs.
             MethodInfo mi = t == null ? null : AccessTools.Method(t, "AuthorityModifyOverlapAttack");
