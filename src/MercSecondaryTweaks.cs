@@ -205,7 +205,7 @@ namespace SelbeRio
         //  伤害系数覆写实现（升雷：静态字段）
         // ======================================================
 
-        private static void ApplyStatic(System.Reflection.FieldInfo field, float target, string label, ref bool logged, ref float original)
+        private static void ApplyStatic(FieldInfo field, float target, string label, ref bool logged, ref float original)
         {
             // 0 or below puts back the original captured on the first write, if there was one.
             if (target <= 0f)
@@ -248,7 +248,7 @@ namespace SelbeRio
             }
         }
 
-        private static System.Reflection.FieldInfo FindStaticFloatField(string typeName, string label)
+        private static FieldInfo FindStaticFloatField(string typeName, string label)
         {
             var t = AccessTools.TypeByName(typeName);
             if (t == null)
