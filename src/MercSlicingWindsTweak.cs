@@ -495,12 +495,12 @@ namespace SelbeRio
                 return;
             }
 
-            uint cleared = 0;
+            uint rawDamageType = 0;
             ProjectileDamage pdmg = instance.GetComponent<ProjectileDamage>();
             if (pdmg != null && _projDamageTypeField != null)
             {
                 object combo = _projDamageTypeField.GetValue(pdmg);
-                cleared = ComboDamageTypeValue(combo);
+                rawDamageType = ComboDamageTypeValue(combo);
                 if (ClearExposeFlag(combo))
                 {
                     _projDamageTypeField.SetValue(pdmg, combo);
@@ -516,9 +516,9 @@ namespace SelbeRio
                     // The raw damage type is taken from ProjectileDamage first and from the
                     // overlap attack only if that read gave 0. It is read before clearing, so the
                     // one-time diagnostic shows whether the flag was present.
-                    if (cleared == 0)
+                    if (rawDamageType == 0)
                     {
-                        cleared = ComboDamageTypeValue(combo2);
+                        rawDamageType = ComboDamageTypeValue(combo2);
                     }
                     if (ClearExposeFlag(combo2))
                     {
@@ -532,8 +532,8 @@ namespace SelbeRio
                 _exposeDiagnosed = true;
                 // The diagnostic runs once per session, on the first wind processed with
                 // RemoveExpose on.
-                bool had = (cleared & ApplyMercExposeFlag) != 0;
-                Log(LogLevel.Info, "「裂片之风」风场伤害类型诊断：damageType = " + cleared
+                bool had = (rawDamageType & ApplyMercExposeFlag) != 0;
+                Log(LogLevel.Info, "「裂片之风」风场伤害类型诊断：damageType = " + rawDamageType
                     + "，是否带「暴露」标志（" + ApplyMercExposeFlag + "）= " + (had ? "是" : "否") + "。已按配置处理。");
             }
         }
@@ -643,8 +643,8 @@ namespace SelbeRio
                 {
                     object hInfo = _healthDamageInfoField.GetValue(__instance);
                     object hCombo = _damageInfoTypeField.GetValue(hInfo);
-                    bool same = wantExpose ? SetExposeFlag(hCombo) : removeExpose && ClearExposeFlag(hCombo);
-                    if (same)
+                    bool healthChanged = wantExpose ? SetExposeFlag(hCombo) : removeExpose && ClearExposeFlag(hCombo);
+                    if (healthChanged)
                     {
                         _damageInfoTypeField.SetValue(hInfo, hCombo);
                         _healthDamageInfoField.SetValue(__instance, hInfo);
