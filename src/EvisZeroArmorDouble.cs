@@ -2,7 +2,6 @@ using System;
 using System.Reflection;
 using BepInEx.Configuration;
 using BepInEx.Logging;
-using EntityStates;
 using HarmonyLib;
 using RoR2;
 using UnityEngine;

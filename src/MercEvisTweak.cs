@@ -1,6 +1,5 @@
 using BepInEx.Configuration;
 using BepInEx.Logging;
-using EntityStates;
 using R2API;
 using RoR2;
 using RoR2.Skills;

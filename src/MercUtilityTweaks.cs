@@ -1,13 +1,10 @@
 using System;
 using System.Reflection;
 using UnityEngine;
-using BepInEx;
 using BepInEx.Configuration;
-using BepInEx.Bootstrap;
 using BepInEx.Logging;
 using HarmonyLib;
 using R2API;
-using RoR2;
 
 namespace SelbeRio
 {

@@ -1,6 +1,5 @@
 using BepInEx;
 using HarmonyLib;
-using R2API;
 
 namespace SelbeRio
 {
